@@ -396,7 +396,7 @@ namespace MelriRix
                 return false;
             }
 
-            var debug = "";
+            var debug = debugPort > 0 ? " --remote-debugging-port=" + debugPort : "";
 
             // A browser already running on the profile only accepts the options it was started with:
             // try those first, then the options this and earlier releases used.

@@ -70,17 +70,22 @@ namespace MelriRix
             catch { }
         }
 
-        /// <summary>
-        /// Only an absolute http loopback address replaces the default list. Anything else, or a
-        /// flag with no value, falls back to ManifestUrl.
-        /// </summary>
         public static string ManifestFrom(string[] args)
         {
-            int at = Array.IndexOf(args, "--update-manifest");
-            if (at < 0 || at + 1 >= args.Length) return ManifestUrl;
+            return LoopbackFrom(args, "--update-manifest", ManifestUrl);
+        }
+
+        /// <summary>
+        /// Only an absolute http loopback address replaces the default. Anything else, or a
+        /// flag with no value, falls back to it.
+        /// </summary>
+        public static string LoopbackFrom(string[] args, string flag, string fallback)
+        {
+            int at = Array.IndexOf(args, flag);
+            if (at < 0 || at + 1 >= args.Length) return fallback;
             Uri loop;
             if (!Uri.TryCreate(args[at + 1], UriKind.Absolute, out loop) ||
-                loop.Scheme != Uri.UriSchemeHttp || !loop.IsLoopback) return ManifestUrl;
+                loop.Scheme != Uri.UriSchemeHttp || !loop.IsLoopback) return fallback;
             return loop.AbsoluteUri;
         }
 
