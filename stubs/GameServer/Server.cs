@@ -3,8 +3,8 @@
 // releases/NAME/ (the code of each release; the last name in ordinal order is the current one).
 // It sets a session cookie (api/session), serves the release list computed at each request from
 // the current release's files (api/releases, only to a session) and those files
-// (code/NAME/PATH), and, given a launcher exe, the update list computed from that file
-// (update/downloads.json: version, size, sha256) with the exe (update/launcher.exe).
+// (code/NAME/PATH), and, given a launcher exe, the update list computed from that file at start
+// (update/downloads.json: version, size, sha256) with the exe as it is now (update/launcher.exe).
 // Usage: GameServer.exe PORT DATA_FOLDER [LAUNCHER_EXE]
 using System;
 using System.Collections.Concurrent;
@@ -25,6 +25,7 @@ namespace GameServer
         private readonly string data;
         private readonly string exe;
         private readonly byte[] pack;
+        private readonly string updates;
         private readonly ConcurrentDictionary<string, bool> sessions = new ConcurrentDictionary<string, bool>();
 
         public Server(int port, string dataFolder, string launcherExe)
@@ -32,6 +33,14 @@ namespace GameServer
             data = Path.GetFullPath(dataFolder);
             exe = launcherExe;
             pack = Archive(Path.Combine(data, "pack"));
+            if (exe != null)
+            {
+                // Computed once: an exe replaced afterwards no longer matches the list.
+                byte[] bytes = File.ReadAllBytes(exe);
+                var info = FileVersionInfo.GetVersionInfo(exe);
+                updates = "{\"files\":[{\"platform\":\"windows\",\"url\":\"launcher.exe\",\"version\":\"" + info.FileMajorPart + "." +
+                    info.FileMinorPart + "." + info.FileBuildPart + "\",\"bytes\":" + bytes.Length + ",\"sha256\":\"" + Sha(bytes) + "\"}]}";
+            }
             Address = new Uri("http://127.0.0.1:" + port + "/");
             listener.Prefixes.Add(Address.AbsoluteUri);
             listener.Start();
@@ -96,14 +105,7 @@ namespace GameServer
                 }
                 else if (path == "/pack/game.zip") body = Ranged(pack, range, response, out status);
                 else if (path == "/pack/game.zip.sha256") body = Encoding.ASCII.GetBytes(Sha(pack));
-                else if (path == "/update/downloads.json" && exe != null)
-                {
-                    byte[] bytes = File.ReadAllBytes(exe);
-                    var info = FileVersionInfo.GetVersionInfo(exe);
-                    body = Encoding.UTF8.GetBytes("{\"files\":[{\"platform\":\"windows\",\"url\":\"launcher.exe\",\"version\":\"" +
-                        info.FileMajorPart + "." + info.FileMinorPart + "." + info.FileBuildPart + "\",\"bytes\":" + bytes.Length +
-                        ",\"sha256\":\"" + Sha(bytes) + "\"}]}");
-                }
+                else if (path == "/update/downloads.json" && exe != null) body = Encoding.UTF8.GetBytes(updates);
                 else if (path == "/update/launcher.exe" && exe != null) body = File.ReadAllBytes(exe);
                 else { status = 404; body = new byte[0]; }
             }
