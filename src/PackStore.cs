@@ -24,7 +24,10 @@ namespace MelriRix
         {
             Directory.CreateDirectory(Installer.DataDir);
             long have = File.Exists(PartPath) ? new FileInfo(PartPath).Length : 0;
-            long free = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(PackPath))).AvailableFreeSpace;
+            // The drive (or, off Windows, the mount) that holds the pack: the longest root its path starts with.
+            string full = Path.GetFullPath(PackPath);
+            long free = DriveInfo.GetDrives().Where(d => full.StartsWith(d.Name, StringComparison.OrdinalIgnoreCase))
+                .OrderByDescending(d => d.Name.Length).First().AvailableFreeSpace;
             return Math.Max(0, PackBytes - have - free);
         }
 
