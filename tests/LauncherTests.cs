@@ -52,20 +52,33 @@ namespace Tests
                 launcher.WaitForGame();
                 Assert.EndsWith(" --remote-debugging-port=9333", launcher.Field<CoreWebView2Environment>("environment").Options.AdditionalBrowserArguments);
                 // The profile's browser is left running with an earlier release's options when this one exits.
-                var old = launcher.Controller;
                 string earlier = ((string[])typeof(LauncherForm).GetField("EarlierBrowserArgs", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))[0];
-                var running = launcher.On(() =>
-                {
-                    old.Close();
-                    var browser = CoreWebView2Environment.CreateAsync(null, Installer.ProfileDir, new CoreWebView2EnvironmentOptions(earlier + " --remote-debugging-port=9333"))
-                        .Result.CreateCoreWebView2ControllerAsync(launcher.Form.Handle).Result;
-                    old.CoreWebView2.FailProcess(CoreWebView2ProcessFailedKind.BrowserProcessExited);
-                    return browser;
-                });
+                var running = BrowserExitsLeaving(launcher, earlier + " --remote-debugging-port=9333");
                 launcher.WaitForGame();
                 Assert.Contains("webview: joined the profile's browser with the options of an earlier release (1)", Site.LogText());
+
+                // Options no release knows are refused for a few rounds; Retry starts again once that browser is gone.
                 launcher.On(() => running.Close());
+                running = BrowserExitsLeaving(launcher, "--unknown");
+                var retry = launcher.On(() => launcher.Form.Controls.OfType<System.Windows.Forms.Panel>().First().Controls.OfType<System.Windows.Forms.Button>().First());
+                Launcher.Wait(() => launcher.On(() => retry.Visible), "the Retry button");
+                launcher.On(() => running.Close());
+                launcher.On(() => retry.PerformClick());
+                launcher.WaitForGame();
             }
+        }
+
+        private static CoreWebView2Controller BrowserExitsLeaving(Launcher launcher, string options)
+        {
+            var old = launcher.Controller;
+            return launcher.On(() =>
+            {
+                old.Close();
+                var browser = CoreWebView2Environment.CreateAsync(null, Installer.ProfileDir, new CoreWebView2EnvironmentOptions(options))
+                    .Result.CreateCoreWebView2ControllerAsync(launcher.Form.Handle).Result;
+                old.CoreWebView2.FailProcess(CoreWebView2ProcessFailedKind.BrowserProcessExited);
+                return browser;
+            });
         }
 
         [Fact]
