@@ -82,6 +82,16 @@ namespace Tests
         }
 
         [Fact]
+        public void OnlyAnHttpLoopbackAddressReplacesADefaultAddress()
+        {
+            Assert.Equal("http://127.0.0.1:8080/", Updater.LoopbackFrom(new[] { "--site", "http://127.0.0.1:8080" }, "--site", "default"));
+            Assert.Equal("default", Updater.LoopbackFrom(new[] { "--site", "http://updates.example/" }, "--site", "default"));
+            Assert.Equal("default", Updater.LoopbackFrom(new[] { "--site", "https://127.0.0.1/" }, "--site", "default"));
+            Assert.Equal("default", Updater.LoopbackFrom(new[] { "--site" }, "--site", "default"));
+            Assert.Equal(Updater.ManifestUrl, Updater.ManifestFrom(new[] { "--site", "http://127.0.0.1/" }));
+        }
+
+        [Fact]
         public void ANewerLauncherIsSwappedInAndAFileThatDoesNotMatchTheListIsRefused()
         {
             byte[] original = File.ReadAllBytes(Installer.ExePath);
