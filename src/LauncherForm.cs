@@ -107,10 +107,8 @@ namespace MelriRix
             MinimumSize = new Size(640, 400);
             StartPosition = FormStartPosition.Manual;
             RestorePlacement();
-            using (var stream = new MemoryStream(Installer.Resource("yg.emblem")))
-            {
-                emblem.Image = Image.FromStream(stream);
-            }
+            // The image reads its stream for as long as it lives: the stream is left open.
+            emblem.Image = Image.FromStream(new MemoryStream(Installer.Resource("yg.emblem")));
             status.Font = new Font("Leelawadee UI", 12f);
             retry.FlatAppearance.BorderColor = Gold;
             retry.Font = new Font("Leelawadee UI", 11f);
