@@ -644,7 +644,7 @@ namespace MelriRix
             string fresh = cookies;
             // A copy younger than sixty seconds is returned without touching the UI thread; a
             // cookiesAt of zero, as StoreCookies leaves it, always forces a fresh read.
-            if (fresh != null && DateTime.UtcNow.Ticks - Interlocked.Read(ref cookiesAt) < 60L * TimeSpan.TicksPerSecond) return fresh;
+            if (fresh != null && DateTime.UtcNow.Ticks - Interlocked.Read(ref cookiesAt) < CookieFreshSec * TimeSpan.TicksPerSecond) return fresh;
             var ui = this.ui;
             // On the UI thread, or before OnShown has captured the context, a blocking wait for a
             // posted read could never finish, so the cached copy, possibly null, is all this can
@@ -727,7 +727,7 @@ namespace MelriRix
         {
             // Started once only, even when Boot runs again after a Retry.
             if (manifestPoll != null) return;
-            pollsLeft = CookieFreshSec;
+            pollsLeft = 60;                         // at most an hour of one-minute polls
             manifestPoll = new Timer { Interval = 60000 };
             manifestPoll.Tick += (_, __) =>
             {
