@@ -861,7 +861,7 @@ namespace MelriRix
         {
             if (e.KeyEventKind != CoreWebView2KeyEventKind.KeyDown && e.KeyEventKind != CoreWebView2KeyEventKind.SystemKeyDown)
                 return;
-            Keys key = (Keys)(int)e.VirtualKey;
+            Keys key = (Keys)e.VirtualKey;
             // SystemKeyDown is the key-down sent while Alt is held.
             bool alt = e.KeyEventKind == CoreWebView2KeyEventKind.SystemKeyDown;
             bool control = (Control.ModifierKeys & Keys.Control) != 0;
